@@ -888,7 +888,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             }
 
             LogError($"Invalid transfer type: {sale.TransferType}");
-            throw new DeviceException(AtolResources.ErrorInvalidItemCategoryFormat, sale.TransferType);
+            throw new DeviceException(AtolResources.ErrorInvalidTransferTypeFormat, sale.TransferType);
         }
 
         private int GetTaxationSystem(TaxationSystem taxationSystem)
@@ -2611,7 +2611,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                     {
                         driver.setParam(IFptr.LIBFPTR_PARAM_SETTING_ID, ParamOfdChannel);
 
-                        if (ofdConnectionType == AtolSettings.OfdConnectionType.Usb)
+                        if (ofdConnectionType == AtolSettings.OfdConnectionType.EoU)
                         {
                             driver.setParam(IFptr.LIBFPTR_PARAM_SETTING_VALUE, OfdChannelUsb);
                         }
