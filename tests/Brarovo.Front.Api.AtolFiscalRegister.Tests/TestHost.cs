@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using Atol.Drivers10.Fptr;
+using Brarovo.Front.Api.AtolFiscalRegister;
+using Brarovo.Front.Api.Data.Device.Settings;
+using Xunit;
+
+// The register stand-in is one per process: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Brarovo.Front.Api.AtolFiscalRegister.Tests
+{
+    /// <summary>
+    /// Starts registers the way the host does: AtolFactory.Create on the factory's default settings,
+    /// behind the licence that the host stand-in refuses.
+    /// </summary>
+    internal static class TestHost
+    {
+        public static StringWriter CaptureLog()
+        {
+            var log = new StringWriter();
+            Console.SetOut(log);
+            return log;
+        }
+
+        /// <summary>Fresh register stand-in and the factory's settings with the defaults the tests rely on.</summary>
+        public static CashRegisterSettings NewSettings(string ofdVersion = "1.0")
+        {
+            FiscalRegister.Reset();
+            var settings = (CashRegisterSettings)new AtolFactory().DefaultDeviceSettings;
+            Choose(settings.OfdProtocolVersion, ofdVersion);
+            Choose(Setting<DeviceCustomEnumSetting>(settings, "ConnectionType"), "TcpIp");
+            Choose(Setting<DeviceCustomEnumSetting>(settings, "OfdConnection"), "EoU");
+            Choose(Setting<DeviceCustomEnumSetting>(settings, "TimeZone"), "pc");
+            Setting<DeviceStringSetting>(settings, "IpAddress").Value = "127.0.0.1";
+            Setting<DeviceBooleanSetting>(settings, "SyncDateTimeWithPos").Value = false;
+            return settings;
+        }
+
+        public static T Setting<T>(CashRegisterSettings settings, string name) where T : DeviceSetting
+        {
+            return (T)settings.Settings.First(setting => setting.Name == name);
+        }
+
+        public static void Choose(DeviceCustomEnumSetting setting, string valueName)
+        {
+            setting.Values.ForEach(value => value.IsDefault = value.Name == valueName);
+        }
+
+        public static AtolCashRegister Start(CashRegisterSettings settings)
+        {
+            var register = (AtolCashRegister)new AtolFactory().Create(Guid.NewGuid(), settings);
+            register.Start();
+            return register;
+        }
+
+        /// <summary>A started register with an open shift.</summary>
+        public static AtolCashRegister StartWithShift(string ofdVersion = "1.0")
+        {
+            var register = Start(NewSettings(ofdVersion));
+            register.DoOpenSession(new Data.Device.Tasks.OpenSessionTask(), null, null);
+            return register;
+        }
+
+        public static string Paper => string.Join("\n", FiscalRegister.Instance.Paper);
+    }
+}
