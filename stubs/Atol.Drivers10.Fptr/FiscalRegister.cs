@@ -78,7 +78,7 @@ namespace Atol.Drivers10.Fptr
         {
             { 240, "БАНКОВСКАЯ КАРТА" }, { 241, "АВАНС" }, { 242, "КРЕДИТ" },
             { 249, 1 }, { 250, 2 }, { 251, 3 },
-            { 276, 1 }
+            { 276, 2 }
         };
 
         /// <summary>Every printed line in order.</summary>

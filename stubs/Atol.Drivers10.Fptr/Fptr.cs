@@ -284,7 +284,7 @@ namespace Atol.Drivers10.Fptr
             {
                 ReceiptType = InInt(LIBFPTR_PARAM_RECEIPT_TYPE),
                 IsElectronically = InBool(LIBFPTR_PARAM_RECEIPT_ELECTRONICALLY),
-                Tags = input.Where(param => param.Key < 65536).ToDictionary(param => param.Key, param => param.Value)
+                Tags = input
             };
             return Ok();
         }
@@ -315,11 +315,23 @@ namespace Atol.Drivers10.Fptr
             var sum = Math.Round(price * quantity, 2, MidpointRounding.AwayFromZero);
             receipt.ItemsSum += sum;
             receipt.Lines.Add($"{InString(LIBFPTR_PARAM_COMMODITY_NAME)} {Format(quantity)} x {Format(price)} = {Format(sum)} VAT{taxType}");
+            receipt.Lines.AddRange(FormatTags(input));
+            if (input.ContainsKey(LIBFPTR_PARAM_MEASUREMENT_UNIT))
+            {
+                receipt.Lines.Add("UNIT " + InInt(LIBFPTR_PARAM_MEASUREMENT_UNIT));
+            }
             if (markingCode.Length != 0)
             {
-                receipt.Lines.Add("[M] " + markingCode);
+                receipt.Lines.Add($"[M] {markingCode} status {InInt(LIBFPTR_PARAM_MARKING_CODE_STATUS)} result {InInt(LIBFPTR_PARAM_MARKING_CODE_ONLINE_VALIDATION_RESULT)} {InString(LIBFPTR_PARAM_MARKING_FRACTIONAL_QUANTITY)}".TrimEnd());
             }
             return Ok();
+        }
+
+        /// <summary>The FFD tags among the parameters, as printed lines.</summary>
+        private static IEnumerable<string> FormatTags(Dictionary<int, object> parameters)
+        {
+            return parameters.Where(param => param.Key < 65536)
+                .Select(tag => $"TAG {tag.Key}: {(tag.Value is byte[] bytes ? BitConverter.ToString(bytes) : Convert.ToString(tag.Value, CultureInfo.InvariantCulture))}");
         }
 
         public override int receiptTotal()
@@ -390,7 +402,7 @@ namespace Atol.Drivers10.Fptr
             var isIncome = receipt.ReceiptType == LIBFPTR_RT_SELL || receipt.ReceiptType == LIBFPTR_RT_BUY_RETURN
                 || receipt.ReceiptType == LIBFPTR_RT_SELL_CORRECTION || receipt.ReceiptType == LIBFPTR_RT_BUY_RETURN_CORRECTION;
             var lines = new List<string> { "RECEIPT TYPE " + receipt.ReceiptType };
-            lines.AddRange(receipt.Tags.Select(tag => $"TAG {tag.Key}: {(tag.Value is byte[] bytes ? BitConverter.ToString(bytes) : Convert.ToString(tag.Value, CultureInfo.InvariantCulture))}"));
+            lines.AddRange(FormatTags(receipt.Tags));
             lines.AddRange(receipt.Lines);
             lines.Add("TOTAL " + Format(total));
             foreach (var payment in receipt.Payments.Where(payment => payment.Value != 0m))

@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Atol.Drivers10.Fptr;
 using Brarovo.Front.Api.AtolFiscalRegister;
 using Brarovo.Front.Api.Data.Device.Settings;
+using Brarovo.Front.Api.Data.Device.Tasks;
+using Brarovo.Front.Api.Data.Security;
 using Xunit;
 
 // The register stand-in is one per process: the tests run one at a time.
@@ -59,10 +62,33 @@ namespace Brarovo.Front.Api.AtolFiscalRegister.Tests
         public static AtolCashRegister StartWithShift(string ofdVersion = "1.0")
         {
             var register = Start(NewSettings(ofdVersion));
-            register.DoOpenSession(new Data.Device.Tasks.OpenSessionTask(), null, null);
+            register.DoOpenSession(new OpenSessionTask(), null, null);
             return register;
         }
 
         public static string Paper => string.Join("\n", FiscalRegister.Instance.Paper);
+
+        public static ChequeSale Sale(string name, decimal price, decimal amount, decimal sum, string taxId = "6")
+        {
+            return new ChequeSale { Name = name, Price = price, Amount = amount, Sum = sum, TaxId = taxId };
+        }
+
+        public static ChequeTask CashCheque(decimal cash, params ChequeSale[] sales)
+        {
+            return new ChequeTask { Sales = sales.ToList(), CashPayment = cash };
+        }
+
+        public static T Invoke<T>(object target, string method, params object[] args)
+        {
+            var type = target as Type ?? target.GetType();
+            return (T)type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                .Invoke(target is Type ? null : target, args);
+        }
+    }
+
+    internal sealed class TestUser : IUser
+    {
+        public string Name { get; set; }
+        public string TaxpayerId { get; set; }
     }
 }
