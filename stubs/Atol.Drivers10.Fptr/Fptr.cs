@@ -291,14 +291,10 @@ namespace Atol.Drivers10.Fptr
 
         public override int registration()
         {
-            if (!BeginOnPort())
-            {
-                return ErrorFailed;
-            }
-            var receipt = Register.Receipt;
+            var receipt = BeginInReceipt();
             if (receipt == null)
             {
-                return Fail(ErrorFailed, "No open receipt");
+                return ErrorFailed;
             }
             var taxType = InInt(LIBFPTR_PARAM_TAX_TYPE);
             if (taxType < 1 || taxType > 14)
@@ -336,58 +332,49 @@ namespace Atol.Drivers10.Fptr
 
         public override int receiptTotal()
         {
-            if (!BeginOnPort())
+            var receipt = BeginInReceipt();
+            if (receipt == null)
             {
                 return ErrorFailed;
             }
-            if (Register.Receipt == null)
-            {
-                return Fail(ErrorFailed, "No open receipt");
-            }
-            Register.Receipt.Total = InDecimal(LIBFPTR_PARAM_SUM);
+            receipt.Total = InDecimal(LIBFPTR_PARAM_SUM);
             return Ok();
         }
 
         public override int receiptTax()
         {
-            if (!BeginOnPort())
+            var receipt = BeginInReceipt();
+            if (receipt == null)
             {
                 return ErrorFailed;
             }
-            if (Register.Receipt == null)
-            {
-                return Fail(ErrorFailed, "No open receipt");
-            }
-            Register.Receipt.Lines.Add($"VAT{InInt(LIBFPTR_PARAM_TAX_TYPE)} {Format(InDecimal(LIBFPTR_PARAM_TAX_SUM))}");
+            receipt.Lines.Add($"VAT{InInt(LIBFPTR_PARAM_TAX_TYPE)} {Format(InDecimal(LIBFPTR_PARAM_TAX_SUM))}");
             return Ok();
         }
 
         public override int payment()
         {
-            if (!BeginOnPort())
+            var receipt = BeginInReceipt();
+            if (receipt == null)
             {
                 return ErrorFailed;
             }
             var paymentType = InInt(LIBFPTR_PARAM_PAYMENT_TYPE);
-            if (Register.Receipt == null || paymentType < LIBFPTR_PT_CASH || paymentType > LIBFPTR_PT_10)
+            if (paymentType < LIBFPTR_PT_CASH || paymentType > LIBFPTR_PT_10)
             {
-                return Fail(ErrorFailed, "No open receipt, or an unknown payment type");
+                return Fail(ErrorFailed, "Unknown payment type");
             }
-            Register.Receipt.Payments.TryGetValue(paymentType, out var paid);
-            Register.Receipt.Payments[paymentType] = paid + InDecimal(LIBFPTR_PARAM_PAYMENT_SUM);
+            receipt.Payments.TryGetValue(paymentType, out var paid);
+            receipt.Payments[paymentType] = paid + InDecimal(LIBFPTR_PARAM_PAYMENT_SUM);
             return Ok();
         }
 
         public override int closeReceipt()
         {
-            if (!BeginOnPort())
-            {
-                return ErrorFailed;
-            }
-            var receipt = Register.Receipt;
+            var receipt = BeginInReceipt();
             if (receipt == null)
             {
-                return Fail(ErrorFailed, "No open receipt");
+                return ErrorFailed;
             }
             var total = receipt.Total ?? receipt.ItemsSum;
             var paid = receipt.Payments.Values.Sum();
@@ -734,6 +721,16 @@ namespace Atol.Drivers10.Fptr
                 return false;
             }
             return true;
+        }
+
+        /// <summary>Starts a command that needs an open receipt; null when there is none or the port is closed.</summary>
+        private ReceiptDraft BeginInReceipt()
+        {
+            if (BeginOnPort() && Register.Receipt == null)
+            {
+                Fail(ErrorFailed, "No open receipt");
+            }
+            return opened ? Register.Receipt : null;
         }
 
         private int Ok()
