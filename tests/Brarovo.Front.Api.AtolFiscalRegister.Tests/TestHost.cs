@@ -27,9 +27,13 @@ namespace Brarovo.Front.Api.AtolFiscalRegister.Tests
             return log;
         }
 
-        /// <summary>Fresh register stand-in and the factory's settings with the defaults the tests rely on.</summary>
+        /// <summary>
+        /// Loads the plug-in, whose registration the host's licence stand-in refuses, then gives a fresh
+        /// register stand-in and the factory's settings with the defaults the tests rely on.
+        /// </summary>
         public static CashRegisterSettings NewSettings(string ofdVersion = "1.0")
         {
+            new AtolPlugin().Dispose();
             FiscalRegister.Reset();
             var settings = (CashRegisterSettings)new AtolFactory().DefaultDeviceSettings;
             Choose(settings.OfdProtocolVersion, ofdVersion);
