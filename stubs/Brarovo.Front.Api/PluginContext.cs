@@ -37,8 +37,7 @@ namespace Brarovo.Front.Api
         {
             public IDisposable RegisterCashRegisterFactory(ICashRegisterFactory factory)
             {
-                LicenseService.CheckModule(factory.GetType().Assembly);
-                throw new InvalidOperationException("unreachable: the licence stand-in always refuses");
+                throw LicenseService.Refuse(factory.GetType().Assembly);
             }
         }
     }
@@ -48,12 +47,12 @@ namespace Brarovo.Front.Api
     /// </summary>
     internal static class LicenseService
     {
-        public static void CheckModule(Assembly pluginAssembly)
+        public static LicenseRestrictionException Refuse(Assembly pluginAssembly)
         {
             var moduleId = pluginAssembly.GetTypes()
                 .Select(type => type.GetCustomAttribute<PluginLicenseModuleIdAttribute>())
                 .FirstOrDefault(attribute => attribute != null)?.ModuleId;
-            throw new LicenseRestrictionException($"No licence for module {moduleId}: the plug-in's operations are not available.");
+            return new LicenseRestrictionException($"No licence for module {moduleId}: the plug-in's operations are not available.");
         }
     }
 }
