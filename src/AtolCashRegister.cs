@@ -145,9 +145,9 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             {TaxationSystem.Osn, 1},
             {TaxationSystem.Usn_Income, 2},
             {TaxationSystem.Usn_IncomeOutcome, 4},
-            {TaxationSystem.Esn, 8},
-            {TaxationSystem.Psn, 16},
-            {TaxationSystem.Nd, 32}
+            {TaxationSystem.Esn, 16},
+            {TaxationSystem.Psn, 32},
+            {TaxationSystem.Nd, 8}
         };
 
         private static readonly Dictionary<ChequeTransferType, int> TransferTypeToCode =
@@ -1093,8 +1093,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         }
 
         /// <summary>
-        /// Null means the tag is omitted. An enum value missing from TaxationSystems throws. The
-        /// message prints 0, because TryGetValue clears the out value on failure.
+        /// Null means the tag is omitted. An enum value missing from TaxationSystems throws.
         /// </summary>
         private void AddTaxationSystem(List<FiscalTag> chequeTags, ChequeTask task)
         {
@@ -1106,8 +1105,8 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             int taxationSystem;
             if (!TaxationSystems.TryGetValue(task.TaxationSystem.Value, out taxationSystem))
             {
-                LogError($"Invalid taxation system: {taxationSystem}");
-                throw new DeviceException($"Invalid taxation system: {taxationSystem}");
+                LogError($"Invalid taxation system: {task.TaxationSystem.Value}");
+                throw new DeviceException($"Invalid taxation system: {task.TaxationSystem.Value}");
             }
             LogInfo($"taxationSystem={taxationSystem}");
             chequeTags.AddTag(RegTaxationSystem, taxationSystem);

@@ -160,7 +160,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister.Tests
             var lines = FiscalRegister.Instance.Documents.Last().Lines;
             Assert.Equal(new[]
             {
-                "RECEIPT TYPE 2", "TAG 1008: +79990000000", "TAG 1055: 16", "TAG 1187: Shop", "TAG 1227: Buyer", "TAG 1228: 7700000000",
+                "RECEIPT TYPE 2", "TAG 1008: +79990000000", "TAG 1055: 32", "TAG 1187: Shop", "TAG 1227: Buyer", "TAG 1228: 7700000000",
                 "TAG 1192: attr", "X 1.00 x 10.00 = 10.00 VAT6", "TAG 1212: 4", "TAG 1214: 5", "TAG 1162: 0A-1F",
                 "TAG 1224: C9-04-08-00-53-75-70-70-6C-69-65-72", "TAG 1222: 2", "TAG 1226: 5000000000"
             }, lines.Take(14));
