@@ -375,7 +375,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 return false;
             }
 
-            var isFiscalPaymentOnPagecutRequired = false;
+            var isFiscalReceiptClosedOnPagecut = false;
 
             foreach (var individualTagElement in xElement.Elements())
             {
@@ -428,13 +428,13 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                         }
 
                         driver.setParam(IFptr.LIBFPTR_PARAM_PRINT_FOOTER, Settings.PrintFooter.Value);
-                        if (endFiscalDocumentOnPagecut && !isFiscalPaymentOnPagecutRequired)
+                        if (endFiscalDocumentOnPagecut && !isFiscalReceiptClosedOnPagecut)
                         {
                             LogInfo("closeReceipt()");
 
                             // A failed close cancels the receipt and throws, so this flag is true
                             // whenever the method gets past the call.
-                            isFiscalPaymentOnPagecutRequired = ExecuteWithHandling(() => driver.closeReceipt(), resetOnError: true);
+                            isFiscalReceiptClosedOnPagecut = ExecuteWithHandling(() => driver.closeReceipt(), resetOnError: true);
 
                             ExecuteWithHandling(() => driver.beginNonfiscalDocument());
 
@@ -486,7 +486,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 }
             }
 
-            return isFiscalPaymentOnPagecutRequired;
+            return isFiscalReceiptClosedOnPagecut;
         }
 
         private void PrintTableNumber(ChequeTask task)
@@ -502,7 +502,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         {
             public int ValidationResult { get; set; }
 
-            public bool IsRms55536Workaround { get; }
+            public bool IsMarkingCodeFromTags { get; }
 
             public Dictionary<int, string> Tags { get; } = new Dictionary<int, string>();
 
@@ -522,13 +522,13 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
 
                 // If the tags include tag 2000, that value becomes the marking code instead of the
                 // text before "###", and server validation is turned off through SendToServer.
-                IsRms55536Workaround = Tags.ContainsKey(RegMarkingCode);
+                IsMarkingCodeFromTags = Tags.ContainsKey(RegMarkingCode);
 
-                SendToServer = !IsRms55536Workaround;
+                SendToServer = !IsMarkingCodeFromTags;
 
                 MarkingCode = deserializedResult.updatedText;
 
-                if (IsRms55536Workaround && Tags.TryGetValue(RegMarkingCode, out var baseMarkingCode))
+                if (IsMarkingCodeFromTags && Tags.TryGetValue(RegMarkingCode, out var baseMarkingCode))
                 {
                     MarkingCode = baseMarkingCode;
                 }
@@ -742,7 +742,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
 
             if (ffd12Data.Tags != null && ffd12Data.Tags.Any())
             {
-                AddRms55536Attributes(saleTags, ffd12Data.Tags);
+                AddIndustryAttributes(saleTags, ffd12Data.Tags);
             }
 
             // Fractional goods send the unit as tag 2108; whole goods use the driver's measurement
@@ -821,7 +821,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         /// If any of tags 1262–1265 is present, they are packed through the driver into composite
         /// tag 1260 for the item.
         /// </summary>
-        private void AddRms55536Attributes(List<FiscalTag> saleTags, Dictionary<int, string> tags)
+        private void AddIndustryAttributes(List<FiscalTag> saleTags, Dictionary<int, string> tags)
         {
             if (tags.ContainsKey(1262) || tags.ContainsKey(1263) || tags.ContainsKey(1264) || tags.ContainsKey(1265))
             {
@@ -902,18 +902,18 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             throw new ArgumentException(nameof(taxationSystem));
         }
 
-        private int GetTaxIdOrThrow(ChequeSale sale, out bool isOldVateRate)
+        private int GetTaxIdOrThrow(ChequeSale sale, out bool isOldVatRate)
         {
-            return GetTaxIdOrThrow(sale.TaxId, sale.Vat ?? 0m, sale.IsTaxable, sale.IsCalculated, out isOldVateRate);
+            return GetTaxIdOrThrow(sale.TaxId, sale.Vat ?? 0m, sale.IsTaxable, sale.IsCalculated, out isOldVatRate);
         }
 
         /// <summary>
         /// Resolves the register tax code. An explicit taxId wins; otherwise the first Taxes entry
         /// that matches percent, taxable flag and calculated flag is used. A non-integer id throws.
         /// </summary>
-        private int GetTaxIdOrThrow(string taxId, decimal taxPercent, bool isTaxable, bool isCalculated, out bool isOldVateRate)
+        private int GetTaxIdOrThrow(string taxId, decimal taxPercent, bool isTaxable, bool isCalculated, out bool isOldVatRate)
         {
-            isOldVateRate = false;
+            isOldVatRate = false;
             var taxIdString = taxId;
 
             if (string.IsNullOrWhiteSpace(taxIdString))
@@ -962,7 +962,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             // НДС 20% и НДС 20/120
             if ((result == 7 || result == 8) && DateTime.Now >= new DateTime(2026, 1, 1))
             {
-                isOldVateRate = true;
+                isOldVatRate = true;
             }
 
             return result;
@@ -1371,7 +1371,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 // Fractional goods and codes that came with embedded tags send the unit through
                 // LIBFPTR_PARAM_MEASUREMENT_UNIT. All others send it as tag 2108. This is the
                 // opposite of the split in AddSaleFfd12Data.
-                if ((ffd12Ex.IsFractionalAmount.HasValue && ffd12Ex.IsFractionalAmount.Value) || ffd12Ex.IsRms55536Workaround)
+                if ((ffd12Ex.IsFractionalAmount.HasValue && ffd12Ex.IsFractionalAmount.Value) || ffd12Ex.IsMarkingCodeFromTags)
                 {
                     driver.setParam(IFptr.LIBFPTR_PARAM_MEASUREMENT_UNIT, ffd12Ex.Unit);
                 }
@@ -1787,13 +1787,13 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             return ExecuteWithConnect(() =>
             {
                 // Cумма выручки за наличные и безналичные
-                var cashSum = GetSumsByPaymentType(IFptr.LIBFPTR_PT_CASH) + GetSumsByPaymentType(IFptr.LIBFPTR_PT_ELECTRONICALLY);
+                var totalIncomeSum = GetSumsByPaymentType(IFptr.LIBFPTR_PT_CASH) + GetSumsByPaymentType(IFptr.LIBFPTR_PT_ELECTRONICALLY);
 
                 // Before FFD 1.05 every payment type is added into total income; from 1.05 only
                 // cash and electronic payments are counted.
                 if (!isOfd105OrHigher)
                 {
-                    cashSum +=
+                    totalIncomeSum +=
                         GetSumsByPaymentType(IFptr.LIBFPTR_PT_CREDIT) +
                         GetSumsByPaymentType(IFptr.LIBFPTR_PT_PREPAID) +
                         GetSumsByPaymentType(IFptr.LIBFPTR_PT_OTHER) +
@@ -1850,13 +1850,13 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
 
                 LogInfo($"GetCashRegisterData serialNumber={serialNumber}, sessionNumber={sessionNumber}, " +
                     $"receiptNumber={receiptNumber}, documentNumber={documentNumber}, " +
-                    $"cashSum={cashInDrawerSum}, totalIncomeSum={cashSum}, " +
+                    $"cashSum={cashInDrawerSum}, totalIncomeSum={totalIncomeSum}, " +
                     $"documentSign={fiscalSign}, fnNumber={fnNumber}");
                 LogInfo("GetCashRegisterData - Ok");
 
                 return new CashRegisterResult(
                     cashSumInDrawer:                cashInDrawerSum,
-                    totalIncomeSum:                 cashSum,
+                    totalIncomeSum:                 totalIncomeSum,
                     sessionNumber:                  sessionNumber,
                     serialNumber:                   serialNumber,
                     receiptNumber:                  receiptNumber.ToString(CultureInfo.InvariantCulture),
@@ -2322,8 +2322,8 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 driver.setParam(RegCorrectionDocumentDateTime, documentDate);
                 driver.setParam(RegCorrectionDocumentNumber, task.DocumentNumber);
                 driver.utilFormTlv();
-                var tlvdata = driver.getParamByteArray(IFptr.LIBFPTR_PARAM_TAG_VALUE);
-                driver.setParam(RegCorrectionDocumentTlv, tlvdata);
+                var tlvData = driver.getParamByteArray(IFptr.LIBFPTR_PARAM_TAG_VALUE);
+                driver.setParam(RegCorrectionDocumentTlv, tlvData);
 
                 int receiptType = GetReceiptType(task.DocumentType, isCorrectionTask: true);
                 driver.setParam(IFptr.LIBFPTR_PARAM_RECEIPT_TYPE, receiptType);
@@ -2885,7 +2885,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 return (text, parsedTags);
             }
 
-            var distanceByteInfo = text.Substring(0, endTagIndex);
+            var updatedText = text.Substring(0, endTagIndex);
             text = text.Remove(0, endTagIndex);
             text = text.Remove(0, tagSeparator.Length);
 
@@ -2934,7 +2934,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 }
             }
 
-            return (distanceByteInfo, parsedTags);
+            return (updatedText, parsedTags);
         }
 
         /// <summary>
