@@ -779,11 +779,11 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         private bool TryAddSaleFfd12TimeZone(List<FiscalTag> chequeTags)
         {
             // Получаем сохранённую настройку
-            string settingsTimeZone = Settings.TimeZone?.Values.FirstOrDefault(value => value.IsDefault)?.Name ?? "pc";
+            string settingsTimeZone = Settings.TimeZone?.Values.FirstOrDefault(value => value.IsDefault)?.Name ?? AtolSettings.TimeZone1011Modes.Computer;
 
             switch (settingsTimeZone)
             {
-                case "none":
+                case AtolSettings.TimeZone1011Modes.NotTransmit:
                     return false;
             }
 
@@ -805,7 +805,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 return false;
             }
 
-            if (settingsTimeZone == "pc")
+            if (settingsTimeZone == AtolSettings.TimeZone1011Modes.Computer)
             {
                 int computerUtcZone = GetComputerUtcZone();
                 settingsTimeZone = UtcZoneToSettingsZone(computerUtcZone);
@@ -981,27 +981,27 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             switch (utcZone)
             {
                 case 2:
-                    return "z1";
+                    return AtolSettings.TimeZone1011Modes.Zone1;
                 case 3:
-                    return "z2";
+                    return AtolSettings.TimeZone1011Modes.Zone2;
                 case 4:
-                    return "z3";
+                    return AtolSettings.TimeZone1011Modes.Zone3;
                 case 5:
-                    return "z4";
+                    return AtolSettings.TimeZone1011Modes.Zone4;
                 case 6:
-                    return "z5";
+                    return AtolSettings.TimeZone1011Modes.Zone5;
                 case 7:
-                    return "z6";
+                    return AtolSettings.TimeZone1011Modes.Zone6;
                 case 8:
-                    return "z7";
+                    return AtolSettings.TimeZone1011Modes.Zone7;
                 case 9:
-                    return "z8";
+                    return AtolSettings.TimeZone1011Modes.Zone8;
                 case 10:
-                    return "z9";
+                    return AtolSettings.TimeZone1011Modes.Zone9;
                 case 11:
-                    return "z10";
+                    return AtolSettings.TimeZone1011Modes.Zone10;
                 case 12:
-                    return "z11";
+                    return AtolSettings.TimeZone1011Modes.Zone11;
                 default:
                     return HandleUnsupportedZone(utcZone);
             }
@@ -1011,7 +1011,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         {
             LogWarn($"UTC time zone {utcZone} not supported by FFD. Time zone MSK will be used instead.");
 
-            return "z2";
+            return AtolSettings.TimeZone1011Modes.Zone2;
         }
 
         private static int GetComputerUtcZone()
@@ -1032,27 +1032,27 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         {
             switch (settingsTimeZone)
             {
-                case "z1":
+                case AtolSettings.TimeZone1011Modes.Zone1:
                     return 1;
-                case "z2":
+                case AtolSettings.TimeZone1011Modes.Zone2:
                     return 2;
-                case "z3":
+                case AtolSettings.TimeZone1011Modes.Zone3:
                     return 3;
-                case "z4":
+                case AtolSettings.TimeZone1011Modes.Zone4:
                     return 4;
-                case "z5":
+                case AtolSettings.TimeZone1011Modes.Zone5:
                     return 5;
-                case "z6":
+                case AtolSettings.TimeZone1011Modes.Zone6:
                     return 6;
-                case "z7":
+                case AtolSettings.TimeZone1011Modes.Zone7:
                     return 7;
-                case "z8":
+                case AtolSettings.TimeZone1011Modes.Zone8:
                     return 8;
-                case "z9":
+                case AtolSettings.TimeZone1011Modes.Zone9:
                     return 9;
-                case "z10":
+                case AtolSettings.TimeZone1011Modes.Zone10:
                     return 10;
-                case "z11":
+                case AtolSettings.TimeZone1011Modes.Zone11:
                     return 11;
                 default:
                     return 2;
