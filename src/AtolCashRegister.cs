@@ -349,12 +349,10 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             {
                 if (!string.IsNullOrEmpty(item))
                 {
-                    var fontTag = "f0";
-
-                    // Since fontTag is fixed to "f0", this always prints normal width and height
-                    // and leaves LIBFPTR_PARAM_FONT at whatever was set last.
-                    driver.setParam(IFptr.LIBFPTR_PARAM_FONT_DOUBLE_WIDTH, fontTag != "f0");
-                    driver.setParam(IFptr.LIBFPTR_PARAM_FONT_DOUBLE_HEIGHT, fontTag == "f2");
+                    // Always normal width and height; LIBFPTR_PARAM_FONT is left at whatever
+                    // was set last.
+                    driver.setParam(IFptr.LIBFPTR_PARAM_FONT_DOUBLE_WIDTH, false);
+                    driver.setParam(IFptr.LIBFPTR_PARAM_FONT_DOUBLE_HEIGHT, false);
                     driver.setParam(IFptr.LIBFPTR_PARAM_TEXT, item);
                     driver.setParam(IFptr.LIBFPTR_PARAM_TEXT_WRAP, IFptr.LIBFPTR_TW_CHARS);
 
@@ -384,7 +382,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                     ? individualTagElement.Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value)
                     : new Dictionary<string, string>();
 
-                switch (individualTagElement.Name.LocalName)
+                switch (tag)
                 {
                     case "f0":
                         LogInfo($"printtext f0, fontNumber={f0FontNumber}, doubleWidth={f0IsDoubleWidth}, doubleHeight={f0IsDoubleHeight}, text={individualTagElement.Value}");
@@ -498,7 +496,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
             PrintTextLines(task.TableNumberLocalized);
         }
 
-        class Ffd12ChequeSaleDataEx : Brarovo.Front.Api.Data.Device.Tasks.Ffd12ChequeSaleData
+        class Ffd12ChequeSaleDataEx : Ffd12ChequeSaleData
         {
             public int ValidationResult { get; set; }
 
@@ -1562,20 +1560,19 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         /// </summary>
         private int GetBaudRateOrDefault()
         {
-            int defaultBaudRate = IFptr.LIBFPTR_PORT_BR_115200;
             if (!int.TryParse(Settings.BaudRate.Values.First(value => value.IsDefault).Name, out var input))
             {
                 return IFptr.LIBFPTR_PORT_BR_115200;
             }
 
-            Dictionary<int, int> dictionary = new Dictionary<int, int>{{1200, IFptr.LIBFPTR_PORT_BR_1200 }, { 2400, IFptr.LIBFPTR_PORT_BR_2400 }, {4800, IFptr.LIBFPTR_PORT_BR_4800 }, { 9600, IFptr.LIBFPTR_PORT_BR_9600 }, { 19200, IFptr.LIBFPTR_PORT_BR_19200 }, { 38400, IFptr.LIBFPTR_PORT_BR_38400 }, { 57600, IFptr.LIBFPTR_PORT_BR_57600 }, { 115200, IFptr.LIBFPTR_PORT_BR_115200 }};
+            var baudRates = new Dictionary<int, int>{{1200, IFptr.LIBFPTR_PORT_BR_1200 }, { 2400, IFptr.LIBFPTR_PORT_BR_2400 }, {4800, IFptr.LIBFPTR_PORT_BR_4800 }, { 9600, IFptr.LIBFPTR_PORT_BR_9600 }, { 19200, IFptr.LIBFPTR_PORT_BR_19200 }, { 38400, IFptr.LIBFPTR_PORT_BR_38400 }, { 57600, IFptr.LIBFPTR_PORT_BR_57600 }, { 115200, IFptr.LIBFPTR_PORT_BR_115200 }};
 
-            if (dictionary.TryGetValue(input, out var result))
+            if (baudRates.TryGetValue(input, out var result))
             {
                 return result;
             }
 
-            return defaultBaudRate;
+            return IFptr.LIBFPTR_PORT_BR_115200;
         }
 
         /// <summary>
@@ -2448,7 +2445,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
 
         public CashRegisterDriverParameters GetCashRegisterDriverParameters()
         {
-            var registerDriverParameters = new CashRegisterDriverParameters
+            return new CashRegisterDriverParameters
             {
                 CanPrintText = true,
                 CanPrintBarcode = true,
@@ -2461,8 +2458,6 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 IsCancellationSupported = false,
                 ZeroCashOnClose = true
             };
-
-            return registerDriverParameters;
         }
 
         public CashRegisterResult PrintText(PrintTextTask task, IUser cashier, IViewManager viewManager)
