@@ -968,7 +968,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
 
         #endregion
 
-        #region DoZReport
+        #region Time zone
 
         /// <summary>
         /// Maps a UTC offset in hours to setting zones z1–z11, from UTC+2 to UTC+12. Any other
@@ -2844,7 +2844,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
         }
         #endregion
 
-        #region Ffd12TimeZone
+        #region Tags
         /// <summary>
         /// Only five XML entities are handled. "&amp;amp;" is replaced first, so "&amp;amp;lt;"
         /// turns into "&lt;" rather than "&amp;lt;".
