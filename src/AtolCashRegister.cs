@@ -2747,7 +2747,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                     string.Format(AtolResources.NoncashPaymentTypeFormat, 10)
                 };
 
-            var paymentTypes = Settings.cashRegisterSettings.FiscalRegisterPaymentTypes;
+            var paymentTypes = Settings.CashRegisterSettings.FiscalRegisterPaymentTypes;
             paymentTypes.Clear();
             paymentTypes.Add(new FiscalRegisterPaymentType
             {
@@ -2780,7 +2780,7 @@ namespace Brarovo.Front.Api.AtolFiscalRegister
                 LogInfo($"PaymentType id={paymentTypeId}, name={name}, type={type}{defaultSuffix}");
             }
 
-            Settings.cashRegisterSettings.FiscalRegisterPaymentTypes = paymentTypes;
+            Settings.CashRegisterSettings.FiscalRegisterPaymentTypes = paymentTypes;
         }
 
         public void Stop()
